@@ -11,7 +11,7 @@ namespace LormeVia
 {
     internal sealed class ServiceApiClient : IDisposable
     {
-        private const string BaseUrl = "https://www.vpn-portal.example/new";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SYVOTIA_API_URL") ?? "https://www.vpn-portal.example/new";
         private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(25) };
         private readonly JsonSerializerOptions _json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
 
