@@ -83,6 +83,9 @@ public sealed class ServiceTests : IDisposable
         AddAccount();
         Start("--console");
         WaitForState("blocked");
+        Thread.Sleep(7000); // past the 5 s wait: the next round, before the next sync, keeps it blocked
+        Assert.Equal("blocked", State());
+        Assert.DoesNotContain("Worker error", Log());
         Assert.False(File.Exists(StateDir + "/runtime/service-client.ovpn"));
         Assert.False(OpenVpnRunning());
         StopWithSigint();

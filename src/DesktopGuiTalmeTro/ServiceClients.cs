@@ -210,13 +210,13 @@ internal sealed class ServiceWorker
                     {
                         _payload = await api.SyncAsync(ct);
                         _lastSyncUtc = DateTime.UtcNow;
-                        if (!CanUseService(_payload) || (!_payload.Traffic.Unlimited && (_payload.Traffic.RemainingBytes ?? 0) <= 0))
-                        {
-                            _vpn.Disconnect();
-                            MachineStateStore.WriteStatus(Status("blocked", false, "سرویس یا ترافیک قابل استفاده نیست."));
-                            await Task.Delay(5000, ct);
-                            continue;
-                        }
+                    }
+                    if (!CanUseService(_payload) || (!_payload.Traffic.Unlimited && (_payload.Traffic.RemainingBytes ?? 0) <= 0))
+                    {
+                        _vpn.Disconnect();
+                        MachineStateStore.WriteStatus(Status("blocked", false, "سرویس یا ترافیک قابل استفاده نیست."));
+                        await Task.Delay(5000, ct);
+                        continue;
                     }
                     if (!_manualHold && _payload.Capabilities.Vpn && !_vpn.IsRunning)
                     {
